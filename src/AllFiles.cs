@@ -321,8 +321,8 @@ namespace VPNClient
                         }
                     }
 
-                    if (!hasMtu && interfaceSectionIdx != -1) lines.Insert(interfaceSectionIdx + 1, "MTU = 1280");
                     if (!hasKeepalive && peerSectionIdx != -1) lines.Insert(peerSectionIdx + 1, "PersistentKeepalive = 25");
+                    if (!hasMtu && interfaceSectionIdx != -1) lines.Insert(interfaceSectionIdx + 1, "MTU = 1280");
 
                     return String.Join("\n", lines);
                 }
