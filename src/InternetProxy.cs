@@ -14,12 +14,12 @@ namespace VPNClient
 
         private const int INTERNET_OPTION_SETTINGS_CHANGED = 39;
         private const int INTERNET_OPTION_REFRESH = 37;
-        private const string REGISTRY_KEY = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+        internal const string REGISTRY_KEY = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
         private const string PROXY_ENABLE_VALUE = "ProxyEnable";
         private const string PROXY_SERVER_VALUE = "ProxyServer";
         private const string PROXY_OVERRIDE_VALUE = "ProxyOverride";
 
-        private static void NotifySystem()
+        internal static void NotifySystem()
         {
             try
             {
