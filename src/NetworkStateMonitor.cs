@@ -108,6 +108,10 @@ namespace VPNClient
         /// </summary>
         private const int ProbeTimeoutMs = 1500;
 
+        // VPNCLIENT_PROBE_TARGET ("host:port") points the probe at one other host; default unchanged.
+        private static readonly string ProbeTargetSetting = Environment.GetEnvironmentVariable("VPNCLIENT_PROBE_TARGET");
+        internal static readonly int ProbePort = ProbeTargetSetting == null ? 443 : int.Parse(ProbeTargetSetting.Substring(ProbeTargetSetting.LastIndexOf(':') + 1));
+
         /// <summary>
         /// Cloudflare and Google DNS resolvers, plus dual-stack equivalents. Reaching
         /// any one of these over TCP is the canonical "do we really have internet?"
@@ -115,7 +119,8 @@ namespace VPNClient
         /// a dead upstream will fail every probe even though Windows still considers
         /// the interface "Up".
         /// </summary>
-        private static readonly string[] ProbeTargets =
+        internal static readonly string[] ProbeTargets = ProbeTargetSetting != null
+            ? new[] { ProbeTargetSetting.Substring(0, ProbeTargetSetting.LastIndexOf(':')) } : new[]
         {
             "1.1.1.1", "1.0.0.1",
             "8.8.8.8",
@@ -224,7 +229,7 @@ namespace VPNClient
                 for (int i = 0; i < ProbeTargets.Length; i++)
                 {
                     string target = ProbeTargets[i];
-                    tasks[i] = Task.Run(() => IsTcpReachable(target, 443, ProbeTimeoutMs));
+                    tasks[i] = Task.Run(() => IsTcpReachable(target, ProbePort, ProbeTimeoutMs));
                 }
 
                 try
@@ -312,7 +317,7 @@ namespace VPNClient
             for (int i = 0; i < ProbeTargets.Length; i++)
             {
                 string target = ProbeTargets[i];
-                tasks[i] = Task.Run(() => IsTcpReachable(target, 443, ProbeTimeoutMs));
+                tasks[i] = Task.Run(() => IsTcpReachable(target, ProbePort, ProbeTimeoutMs));
             }
 
             try
@@ -331,7 +336,7 @@ namespace VPNClient
 
                     if (pending[winner].Result)
                     {
-                        detail = ProbeTargets[Array.IndexOf(tasks, pending[winner])] + ":443";
+                        detail = ProbeTargets[Array.IndexOf(tasks, pending[winner])] + ":" + ProbePort;
                         return true;
                     }
 

@@ -8,7 +8,8 @@ namespace VPNClient
 {
     internal static class ProxyConnectivityProbe
     {
-        private static readonly string[] PublicIpServices = new[]
+        private static readonly string[] PublicIpServices = Environment.GetEnvironmentVariable("VPNCLIENT_PUBLIC_IP_URL") != null
+            ? new[] { Environment.GetEnvironmentVariable("VPNCLIENT_PUBLIC_IP_URL") } : new[]
         {
             "https://api.ipify.org",
             "https://ifconfig.me/ip",

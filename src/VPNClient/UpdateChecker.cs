@@ -20,7 +20,7 @@ namespace VPNClient
 
     public static class UpdateChecker
     {
-        public const string ManifestUrl = "https://updates.example/updates/vpnclient.xml";
+        public static readonly string ManifestUrl = Environment.GetEnvironmentVariable("VPNCLIENT_UPDATE_MANIFEST") ?? "https://updates.example/updates/vpnclient.xml";
         public static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
         private static readonly object _sync = new object();
         private static Timer _timer;
