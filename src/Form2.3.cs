@@ -98,16 +98,7 @@ namespace VPNClient
         }
 
         // Base URL for web / token / VLESS API.
-        private static string ApiBaseUrl
-        {
-            get
-            {
-                var v = Environment.GetEnvironmentVariable("VPNCLIENT_API_BASE");
-                if (!string.IsNullOrWhiteSpace(v))
-                    return v.TrimEnd('/');
-                return "https://portal.service.example";
-            }
-        }
+        private static string ApiBaseUrl => SessionManager.ApiBaseUrl;
 
         private async Task RefreshWireGuardClientsAsync()
         {

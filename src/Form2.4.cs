@@ -35,7 +35,7 @@ namespace VPNClient
                     new KeyValuePair<string, string>("password", loggedInPassword)
                 });
 
-                var response = await client.PostAsync("https://user.velnonor.com/app/api_login.php", formData);
+                var response = await client.PostAsync(ApiBaseUrl + "/app/api_login.php", formData);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -317,7 +317,7 @@ namespace VPNClient
             SessionManager.DeleteSavedSession();
             SessionManager.MarkLoggedOut();
             StateManager.ClearState();
-            StateManager.ClearHibernateResumeState(loggedInUsername);
+            StateManager.ClearHibernateResumeState(GetHashedUsername(loggedInUsername ?? ""));
             StateManager.ClearServerCache(serverCacheKey);
             isConnected = false;
             AppLog.Info("LOGOUT", "session cleared; exiting application and disconnecting owned tunnels");

@@ -18,7 +18,19 @@ namespace VPNClient
     /// </summary>
     internal static class SessionManager
     {
-        private const string LoginUrl = "https://user.velnonor.example/api/login";
+        // Base URL for web / token / VLESS API (Form2 reads it too).
+        internal static string ApiBaseUrl
+        {
+            get
+            {
+                var v = Environment.GetEnvironmentVariable("VPNCLIENT_API_BASE");
+                if (!string.IsNullOrWhiteSpace(v))
+                    return v.TrimEnd('/');
+                return "https://portal.service.example";
+            }
+        }
+
+        private static string LoginUrl => ApiBaseUrl + "/app/api_login.php";
 
         private static readonly string AppDataPath =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VPNClient");

@@ -154,7 +154,7 @@ namespace VPNClient
                     await firstWindow.RestoreStartupSessionAsync();
                 };
                 AppLog.Info("STARTUP", string.Format("the login window was ready in {0} ms", startupClock.ElapsedMilliseconds));
-                Application.Run(firstWindow);
+                Application.Run(firstWindow.Context = new AppContext(firstWindow));
             }
             catch (Exception applicationException)
             {

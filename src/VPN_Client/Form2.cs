@@ -643,7 +643,7 @@ namespace VPNClient
                 // Verify the path the traffic is redirected onto.
                 if (autoProxyEnabled)
                 {
-                    return await CanProxyReachInternetAsync("127.0.0.1", 10809, timeoutMs);
+                    return await CanProxyReachInternetAsync("127.0.0.1", 10808, timeoutMs);
                 }
 
                 if (preferTunMode && this.SingBoxManager != null && this.SingBoxManager.IsTunModeActive())
@@ -654,7 +654,7 @@ namespace VPNClient
                 // Neither forwarding mechanism is active: check whether the local SOCKS5
                 // listener relays a CONNECT to the public internet, and fall back to a
                 // plain internet check.
-                if (await CanProxyReachInternetAsync("127.0.0.1", 10809, timeoutMs))
+                if (await CanProxyReachInternetAsync("127.0.0.1", 10808, timeoutMs))
                 {
                     return true;
                 }
@@ -712,8 +712,8 @@ namespace VPNClient
 
                                 // Stage 2 — CONNECT "1.1.1.1":443 sent as a domain name; a
                                 // healthy relay answers with VER 5 and REP 0 (succeeded).
-                                byte[] targetHost = Encoding.ASCII.GetBytes("1.1.1.1");
-                                byte[] targetPort = { 0x01, 0xBB }; // 443
+                                byte[] targetHost = Encoding.ASCII.GetBytes(NetworkStateMonitor.ProbeTargets[0]);
+                                byte[] targetPort = { (byte)(NetworkStateMonitor.ProbePort >> 8), (byte)NetworkStateMonitor.ProbePort }; // 443
                                 byte[] connectReq = new byte[7 + targetHost.Length];
                                 connectReq[0] = 0x05;                        // VER
                                 connectReq[1] = 0x01;                        // CONNECT

@@ -717,7 +717,7 @@ namespace VPNClient
 
                 bool useTunnel = currentVlessConfig != null && !string.Equals(currentVlessConfig.Protocol, "wireguard", StringComparison.OrdinalIgnoreCase);
                 string ip = null;
-                string[] ipServices = new string[] { "https://api.ipify.org", "https://icanhazip.com", "https://ifconfig.me" };
+                string[] ipServices = Environment.GetEnvironmentVariable("VPNCLIENT_PUBLIC_IP_URL") != null ? new[] { Environment.GetEnvironmentVariable("VPNCLIENT_PUBLIC_IP_URL") } : new string[] { "https://api.ipify.org", "https://icanhazip.com", "https://ifconfig.me" };
                 var client = useTunnel
                     ? HttpClientProvider.CreateWithProxy("127.0.0.1:10809")
                     : HttpClientProvider.DirectClient;

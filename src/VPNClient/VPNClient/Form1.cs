@@ -161,7 +161,7 @@ namespace VPNClient
                         {
                             try
                             {
-                                ProxyManager.EnableProxy("127.0.0.1:10808");
+                                ProxyManager.EnableProxy("127.0.0.1:10809");
                                 autoProxyEnabled = true;
                             }
                             catch (Exception) { }
