@@ -59,7 +59,7 @@ namespace VPNClient
                 _mutex = new Mutex(false, APP_MUTEX_NAME);
                 try { _ownsMutex = _mutex.WaitOne(0); }
                 catch (AbandonedMutexException) { _ownsMutex = true; } // a previous instance died without releasing it
-                owner = _ownsMutex;
+                owner = _ownsMutex && !IsShowPipeServed();
                 AppLog.Info("STARTUP", "pid=" + Process.GetCurrentProcess().Id + "; mutexOwned=" + _ownsMutex);
             }
             catch (AbandonedMutexException)
@@ -213,6 +213,18 @@ namespace VPNClient
             catch { }
         }
 
+        // Mono's named mutex is per process: a show-window pipe that already answers means another instance runs.
+        private static bool IsShowPipeServed()
+        {
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", APP_PIPE_NAME, PipeDirection.Out))
+                    pipe.Connect(100);
+                return true;
+            }
+            catch { return false; }
+        }
+
         // Returns true once the request was written to the running instance's pipe. Tries up to five times,
         // because the running instance may not have started its pipe listener yet.
         private static bool NotifyExistingInstance()
@@ -256,7 +268,7 @@ namespace VPNClient
                     try
                     {
                         using (var server = new NamedPipeServerStream(APP_PIPE_NAME, PipeDirection.In,
-                            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message))
+                            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte))
                         {
                             server.WaitForConnection();
                             if (!_pipeListening) break;
