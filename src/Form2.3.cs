@@ -83,10 +83,14 @@ namespace VPNClient
                 trafficChart.DownloadLabel = T("downloadMbps");
                 trafficChart.UploadLabel = T("uploadMbps");
                 trafficChart.NoDataLabel = T("noTrafficData");
+                trafficChart.TrafficTabLabel = T("trafficTab");
+                trafficChart.DurationTabLabel = T("timeTab");
                 trafficChart.Invalidate();
             }
             if (tileDownload != null) tileDownload.Label = T("downloadMbps");
             if (tileUpload != null) tileUpload.Label = T("uploadMbps");
+            if (tilePing != null) tilePing.Label = T("pingLabel");
+            if (tileIP != null) tileIP.Label = T("ipAddress");
             if (serverSelector != null) SyncServerSelectorFromCombo();
             UpdateDurationDisplay();
             RefreshConfigList();
