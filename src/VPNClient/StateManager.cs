@@ -71,7 +71,6 @@ namespace VPNClient
         public static void ClearLastSession(string cacheKey) { Delete(KeyedPath("last_session", cacheKey)); }
 
         public static void SaveServerCache(string cacheKey, ServerCacheState state) { Write(KeyedPath("server_cache", cacheKey), state); }
-        public static ServerCacheState LoadServerCache(string cacheKey) { return Read<ServerCacheState>(KeyedPath("server_cache", cacheKey)); }
         public static void ClearServerCache(string cacheKey) { Delete(KeyedPath("server_cache", cacheKey)); }
 
         public static void SaveHibernateResumeState(HibernateResumeState state, string userKey) { Write(KeyedPath("hibernate", userKey), state); }

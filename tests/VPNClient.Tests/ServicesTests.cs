@@ -72,11 +72,6 @@ namespace VPNClient.Tests
             Assert.Equal("Sleep", StateManager.LoadHibernateResumeState("a1b2").SuspendMode);
             StateManager.ClearHibernateResumeState("a1b2");
             Assert.Null(StateManager.LoadHibernateResumeState("a1b2"));
-
-            StateManager.SaveServerCache("k1", new ServerCacheState { VlessServersJson = "[]" });
-            Assert.Equal("[]", StateManager.LoadServerCache("k1").VlessServersJson);
-            StateManager.ClearServerCache("k1");
-            Assert.Null(StateManager.LoadServerCache("k1"));
         }
 
         [Fact]
