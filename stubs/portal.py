@@ -7,8 +7,9 @@
 # GET  /app/api_get_wireguard_configs.php?username=...  -> {"success", "configs": [...]}
 # GET  /ip                                     -> the caller's address, plain text
 # GET  /updates/vpnclient.xml                  -> <update><version/><url/><notes/></update>
-# Any TCP connection is accepted, so the port also serves as the internet probe target.
-import argparse, json, os, sys
+# Any TCP connection is accepted, so the port also serves as the internet probe target; the VLESS
+# servers' ports (from the data file) accept TCP too, so the ping tile and game mode can measure them.
+import argparse, json, os, socket, sys, threading
 from datetime import datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, urlparse
@@ -102,6 +103,22 @@ class Handler(BaseHTTPRequestHandler):
         sys.stderr.write("[portal] %s %s\n" % (self.address_string(), fmt % args))
 
 
+def accept_forever(sock):
+    while True:
+        sock.accept()[0].close()
+
+
+def serve_vless_ports():
+    for s in DATA.get("vless_servers", []):
+        link = urlparse(s["link"])
+        try:
+            sock = socket.create_server((link.hostname, link.port))
+        except OSError as e:  # e.g. another run of the stand-in already serves it
+            print("VLESS server port %s:%s not served: %s" % (link.hostname, link.port, e), file=sys.stderr)
+            continue
+        threading.Thread(target=accept_forever, args=(sock,), daemon=True).start()
+
+
 def main():
     parser = argparse.ArgumentParser(description="Account portal stand-in")
     parser.add_argument("--port", type=int, required=True)
@@ -110,6 +127,7 @@ def main():
     with open(args.data, encoding="utf-8") as f:
         DATA.update(json.load(f))
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
+    serve_vless_ports()
     print("portal stand-in on http://127.0.0.1:%d" % args.port, flush=True)
     try:
         server.serve_forever()
