@@ -210,8 +210,13 @@ namespace VPNClient
         {
             var main = new Form2(username, password, vlessConfig, vlessServersJson, wireguardServersJson,
                 expiryDate, packageName, StartMinimized);
+            // A tray start stays out of the taskbar; set before the window exists, since changing it
+            // later recreates the window (Form2_Load sets it again when it hides to the tray).
+            main.ShowInTaskbar = !StartMinimized;
             // Closes and disposes this window; Form2 becomes the form that ends the message loop.
             Context.SwitchTo(main);
+            // Form2_Load's HideToTray runs inside Show, which then makes the window visible anyway.
+            if (StartMinimized) main.Hide();
         }
 
         private static string GetText(JObject obj, string key)
