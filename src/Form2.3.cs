@@ -99,6 +99,8 @@ namespace VPNClient
 
             if (!isConnected)
                 UpdateConnectionStatus(T("notConnected"));
+            else if (lblStatusValue != null && lblStatusValue.ForeColor == DarkTheme.Success)
+                UpdateConnectionStatus(T("connected"));
         }
 
         // Base URL for web / token / VLESS API.

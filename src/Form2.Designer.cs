@@ -44,7 +44,10 @@ namespace VPNClient
 
             SetupNotifyIcon();
 
-            Load += Form2_Load;
+            // Once, as WinForms raises it; Mono raises Load again when a ShowInTaskbar change recreates the handle.
+            EventHandler loadOnce = null;
+            loadOnce = delegate (object sender, EventArgs e) { Load -= loadOnce; Form2_Load(sender, e); };
+            Load += loadOnce;
             FormClosing += Form2_FormClosing;
 
             UpdateChecker.UpdateAvailable += UpdateChecker_UpdateAvailable;

@@ -1062,8 +1062,8 @@ namespace VPNClient
                 SaveCurrentState();
             }
 
+            ShowInTaskbar = false; // before Hide: under Mono the window this recreates would show again
             this.Hide();
-            ShowInTaskbar = false;
             WindowState = FormWindowState.Minimized;
 
             // Show balloon tip

@@ -463,7 +463,6 @@ namespace VPNClient
                     return;
 
                 // We were waiting for the server list — resume the attempt
-                _pendingAutoConnect = false;
                 StartAutoConnectTimer(200);
             }
             catch (Exception)

@@ -27,7 +27,7 @@ private void Form2_Load(object sender, EventArgs e)
                 // Auto-reconnect state machine (post wake / network)
                 autoReconnect = new AutoReconnectManager(
                     log: WriteLog,
-                    isUserConnected: () => isConnected,
+                    isUserConnected: () => isConnected && shouldMaintainConnection,
                     isGameMode: () => ReconnectForGameMode());
 
 // Hide legacy panels we do not use directly in the new layout.
