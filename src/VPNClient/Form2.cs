@@ -551,6 +551,7 @@ namespace VPNClient
 
                 WriteLog("[GAME] " + string.Format(T("gameModeSelected"), best.Name, best.PingMs));
                 SelectServerItem(targetItem);
+                currentVlessConfig = ParseSingleVlessUrl(targetItem.Config);
                 currentGameMeasurement = best;
                 UpdateGameModeLabels();
             }

@@ -12,15 +12,40 @@ using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace VPNClient.Tests
 {
-    /// <summary>The portal stand-in (stubs/portal.py) on a free loopback port; VPNCLIENT_API_BASE points at it.</summary>
+    /// <summary>
+    /// Set before any test, as the program reads some settings only once per process: every setting
+    /// points at the portal stand-in's loopback port, and stubs/path comes first on the PATH, so the
+    /// program's netsh, sc.exe, route... reach the stand-ins, never the machine's own.
+    /// </summary>
+    public sealed class StandInsFramework : XunitTestFramework
+    {
+        public StandInsFramework(IMessageSink sink) : base(sink)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string address = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable("VPNCLIENT_API_BASE", "http://" + address);
+            Environment.SetEnvironmentVariable("VPNCLIENT_PUBLIC_IP_URL", "http://" + address + "/ip");
+            Environment.SetEnvironmentVariable("VPNCLIENT_PROBE_TARGET", address);
+            Environment.SetEnvironmentVariable("VPNCLIENT_UPDATE_MANIFEST", "http://" + address + "/updates/vpnclient.xml");
+            string stubs = Path.Combine(PortalFixture.RepoDir(), "stubs", "path");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(stubs + Path.PathSeparator)) Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        }
+    }
+
+    /// <summary>The portal stand-in (stubs/portal.py) on the port the settings point at.</summary>
     public sealed class PortalFixture : IDisposable
     {
         private readonly Process _portal;
 
-        private static string RepoDir([CallerFilePath] string source = "")
+        internal static string RepoDir([CallerFilePath] string source = "")
         {
             string dir = Path.GetDirectoryName(source);
             while (!File.Exists(Path.Combine(dir, "stubs", "portal.py"))) dir = Path.GetDirectoryName(dir);
@@ -29,20 +54,16 @@ namespace VPNClient.Tests
 
         public PortalFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = new Uri(SessionManager.ApiBaseUrl).Port;
             _portal = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(RepoDir(), "stubs", "portal.py") + "\" --port " + port)
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             _portal.StandardOutput.ReadLine(); // "portal stand-in on ..." once it listens
             _portal.BeginErrorReadLine();
-            Environment.SetEnvironmentVariable("VPNCLIENT_API_BASE", "http://127.0.0.1:" + port);
         }
 
         public void Dispose()
         {
-            try { _portal.Kill(); } catch { }
+            try { _portal.Kill(); _portal.WaitForExit(); } catch { }
         }
     }
 
@@ -105,6 +126,9 @@ namespace VPNClient.Tests
         }
 
         public void Do(Action a) => Run(() => { a(); return 0; });
+
+        /// <summary>Runs without waiting, for a handler that opens a modal box.</summary>
+        public void Post(Action a) => Loop.BeginInvoke(Within(a));
 
         public void Until(Func<bool> condition, string what)
         {
@@ -175,7 +199,7 @@ namespace VPNClient.Tests
             Ui.Get<List<DarkServerSelector.ServerEntry>>(Ui.Get<DarkServerSelector>(main, "serverSelector"), "_entries").ToArray());
 
         // The account's login answer, as the portal gives it.
-        private static JObject LoginAnswer()
+        internal static JObject LoginAnswer()
         {
             using (var client = new HttpClient())
             {
@@ -185,7 +209,7 @@ namespace VPNClient.Tests
         }
 
         // Form2 as the login opens it, handed the main-form role through the context.
-        private static Form2 OpenMain(Ui ui, string vlessServers, string wireguardServers, DateTime? expiry)
+        internal static Form2 OpenMain(Ui ui, string vlessServers, string wireguardServers, DateTime? expiry)
         {
             Form2 main = null;
             ui.Do(() =>
