@@ -159,7 +159,7 @@ namespace VPNClient
                     new KeyValuePair<string, string>("username", username),
                     new KeyValuePair<string, string>("password", password)
                 });
-                var response = await HttpClientProvider.DirectClient.PostAsync(SessionManager.ApiBaseUrl + "/app/api_login.php", formData);
+                var response = await HttpClientProvider.DirectClient.PostAsync(Form2.ApiBaseUrl + "/app/api_login.php", formData);
                 string body = await response.Content.ReadAsStringAsync();
                 if (IsDisposed) return;
 

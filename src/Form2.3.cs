@@ -104,7 +104,16 @@ namespace VPNClient
         }
 
         // Base URL for web / token / VLESS API.
-        private static string ApiBaseUrl => SessionManager.ApiBaseUrl;
+        internal static string ApiBaseUrl
+        {
+            get
+            {
+                var v = Environment.GetEnvironmentVariable("VPNCLIENT_API_BASE");
+                if (!string.IsNullOrWhiteSpace(v))
+                    return v.TrimEnd('/');
+                return "https://portal.service.example";
+            }
+        }
 
         private async Task RefreshWireGuardClientsAsync()
         {

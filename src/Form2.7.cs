@@ -535,8 +535,7 @@ namespace VPNClient
         }
 
         // ================= SAVED CONFIGURATIONS (legacy editor) =================
-        private string SavedConfigsPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VPNClient",
+        private string SavedConfigsPath => Path.Combine(SessionManager.AppDataPath,
             "configs_" + GetHashedUsername(loggedInUsername ?? "") + ".dat");
 
         private void SaveConfigs()
@@ -574,13 +573,10 @@ namespace VPNClient
                 lblNetworkStatus.ForeColor = DarkTheme.Warning;
                 lblNetworkStatus.BackColor = Color.Transparent;
             }
-            var version = lblVersion as TextBox;
-            if (version != null)
+            if (lblVersion != null)
             {
-                version.ReadOnly = true;
-                version.BorderStyle = BorderStyle.None;
-                version.BackColor = DarkTheme.AppBg;
-                version.ForeColor = DarkTheme.TextMuted;
+                lblVersion.BackColor = DarkTheme.AppBg;
+                lblVersion.ForeColor = DarkTheme.TextMuted;
             }
         }
 

@@ -12,7 +12,7 @@ namespace VPNClient
     public partial class Form2 : Form
     {
         // How often the network is checked while nothing special is going on
-        // (HandlePowerResume shortens it until the first check after a resume).
+        // (HandlePowerResume shortens it until a check finds the internet again).
         private const int NetworkCheckIntervalMs = 3000;
         // Consecutive failed checks before the kill switch blocks / the tunnel is rebuilt.
         private const int KillSwitchFailLimit = 2;
@@ -250,7 +250,6 @@ namespace VPNClient
 
                 if (!online)
                 {
-                    _networkStableCount = 0;
                     if (!wasOnline)
                         return;
 
@@ -272,8 +271,6 @@ namespace VPNClient
                     return;
                 }
 
-                _lastGoodInternetTime = DateTime.UtcNow;
-                _networkStableCount++;
                 networkCheckTimer.Interval = NetworkCheckIntervalMs;
 
                 if (!wasOnline)

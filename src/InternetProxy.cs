@@ -15,9 +15,9 @@ namespace VPNClient
         private const int INTERNET_OPTION_SETTINGS_CHANGED = 39;
         private const int INTERNET_OPTION_REFRESH = 37;
         internal const string REGISTRY_KEY = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-        private const string PROXY_ENABLE_VALUE = "ProxyEnable";
-        private const string PROXY_SERVER_VALUE = "ProxyServer";
-        private const string PROXY_OVERRIDE_VALUE = "ProxyOverride";
+        internal const string PROXY_ENABLE_VALUE = "ProxyEnable";
+        internal const string PROXY_SERVER_VALUE = "ProxyServer";
+        internal const string PROXY_OVERRIDE_VALUE = "ProxyOverride";
 
         internal static void NotifySystem()
         {

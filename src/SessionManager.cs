@@ -18,21 +18,9 @@ namespace VPNClient
     /// </summary>
     internal static class SessionManager
     {
-        // Base URL for web / token / VLESS API (Form2 reads it too).
-        internal static string ApiBaseUrl
-        {
-            get
-            {
-                var v = Environment.GetEnvironmentVariable("VPNCLIENT_API_BASE");
-                if (!string.IsNullOrWhiteSpace(v))
-                    return v.TrimEnd('/');
-                return "https://portal.service.example";
-            }
-        }
+        private static string LoginUrl => Form2.ApiBaseUrl + "/app/api_login.php";
 
-        private static string LoginUrl => ApiBaseUrl + "/app/api_login.php";
-
-        private static readonly string AppDataPath =
+        internal static readonly string AppDataPath =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VPNClient");
 
         private static readonly string CredentialsPath = Path.Combine(AppDataPath, "credentials.dat");

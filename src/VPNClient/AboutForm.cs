@@ -71,7 +71,7 @@ namespace VPNClient
             base.OnLoad(e);
         }
 
-        public void BuildContent()
+        private void BuildContent()
         {
             content.SuspendLayout();
             content.Controls.Clear();

@@ -1,5 +1,3 @@
-using System;
-
 namespace VPNClient
 {
     public static class AppInfo

@@ -29,8 +29,9 @@ namespace VPNClient
         internal static bool RestartRequired { get; private set; }
 
         /// <summary>
-        /// The folder with sing-box.exe, searched like SingBoxManager does: beside the program, the install
-        /// folders, then up to four folders above the program. Without one, the place it belongs.
+        /// The folder with sing-box.exe, searched in the singbox folders SingBoxManager also searches (not its
+        /// xray ones): beside the program, the install folders, then up to four folders above the program.
+        /// Without one, the place it belongs.
         /// </summary>
         internal static string CoreDirectory
         {

@@ -31,8 +31,7 @@ namespace VPNClient
 
             try
             {
-                int killed = CoreProcessCleaner.KillAll("full cleanup");
-                if (killed > 0) AppLog.Info("CLEANUP", killed + " core process(es) stopped");
+                CoreProcessCleaner.KillAll("full cleanup");
             }
             catch (Exception ex) { AppLog.Warning("CLEANUP", "the core could not be stopped: " + ex.Message); }
 
@@ -86,8 +85,9 @@ namespace VPNClient
 
             try
             {
-                string proxy = ProxyManager.GetCurrentProxyServer() ?? "";
-                if (ProxyManager.IsProxyEnabled() && proxy.StartsWith("127.0.0.1:", StringComparison.Ordinal)
+                ProxyManager.ProxyStatus status = ProxyManager.GetProxyStatus();
+                string proxy = status.ProxyServer ?? "";
+                if (status.IsEnabled && proxy.StartsWith("127.0.0.1:", StringComparison.Ordinal)
                     && !CoreProcessCleaner.IsAnyRunning())
                 {
                     AppLog.Info("CLEANUP", "clearing the leftover local proxy " + proxy);

@@ -9,9 +9,9 @@ namespace VPNClient
     /// </summary>
     public static class ProxyManager
     {
-        private const string ProxyEnableValue = "ProxyEnable";
-        private const string ProxyServerValue = "ProxyServer";
-        private const string ProxyOverrideValue = "ProxyOverride";
+        private const string ProxyEnableValue = InternetProxy.PROXY_ENABLE_VALUE;
+        private const string ProxyServerValue = InternetProxy.PROXY_SERVER_VALUE;
+        private const string ProxyOverrideValue = InternetProxy.PROXY_OVERRIDE_VALUE;
         private const string LocalBypassList = "localhost;127.0.0.1;<local>";
 
         public class ProxyStatus

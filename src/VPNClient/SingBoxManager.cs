@@ -97,7 +97,7 @@ namespace VPNClient
         private string currentServerAddress;
         private string currentServerIp;
 
-        private const string TunGateway = "10.0.0.1";
+        internal const string TunGateway = "10.0.0.1";
         private const string TunAdapterIp = "10.0.0.2";
         private const string TunClientAddress = "10.0.0.2/24";
         private const string TunClientAddressV6 = "fd00:10::2/64";

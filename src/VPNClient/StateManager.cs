@@ -57,8 +57,7 @@ namespace VPNClient
     /// </summary>
     public static class StateManager
     {
-        private static readonly string AppDataPath =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VPNClient");
+        private static readonly string AppDataPath = SessionManager.AppDataPath;
 
         private static readonly string StatePath = Path.Combine(AppDataPath, "connection_state.json");
 

@@ -13,7 +13,7 @@ namespace VPNClient
     /// </summary>
     internal static class TunInterfaceTuner
     {
-        private const string NextHop = "10.0.0.1";
+        private const string NextHop = SingBoxManager.TunGateway;
 
         internal sealed class Result
         {

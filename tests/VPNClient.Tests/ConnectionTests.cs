@@ -45,13 +45,10 @@ namespace VPNClient.Tests
 
         private static Process Core(Form2 main) => Ui.Get<Process>(Ui.Get<SingBoxManager>(main, "SingBoxManager"), "coreProcess");
 
-        private static Form FindBox() =>
-            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && !f.IsDisposed);
-
         private static void Connect(Ui ui, Form2 main)
         {
             ui.Do(() => Ui.Call(main, "PowerButton_Clicked", null, EventArgs.Empty));
-            ui.Until(() => Ui.Get<bool>(main, "isConnected") || FindBox() != null, "connect");
+            ui.Until(() => Ui.Get<bool>(main, "isConnected") || Ui.FindBox() != null, "connect");
             Assert.Equal("Đã kết nối", Text(ui, main, "lblStatusValue"));
         }
 
@@ -59,8 +56,8 @@ namespace VPNClient.Tests
         private static void Disconnect(Ui ui, Form2 main)
         {
             ui.Post(() => Ui.Call(main, "PowerButton_Clicked", null, EventArgs.Empty));
-            ui.Until(() => FindBox() != null, "confirmation");
-            ui.Do(() => FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+            ui.Until(() => Ui.FindBox() != null, "confirmation");
+            ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
             ui.Until(() => Ui.Get<Label>(main, "lblStatusValue").Text == "Chưa kết nối", "disconnected");
         }
 
@@ -187,10 +184,10 @@ namespace VPNClient.Tests
                 WindowTests.OpenMain(ui, "[]", "[]", Expiry);
                 // The update timer's callback, on a worker thread as the timer runs it.
                 Task.Run(() => typeof(UpdateChecker).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null }));
-                ui.Until(() => FindBox() != null, "update offer");
-                Assert.Equal("Update available", ui.Run(() => FindBox().Text));
-                Assert.Contains("VPN VIET NAM 4.3.0 is available", ui.Run(() => Ui.Get<string>(FindBox(), "msgbox_text")));
-                ui.Do(() => FindBox().Close());
+                ui.Until(() => Ui.FindBox() != null, "update offer");
+                Assert.Equal("Update available", ui.Run(() => Ui.FindBox().Text));
+                Assert.Contains("VPN VIET NAM 4.3.0 is available", ui.Run(() => Ui.Get<string>(Ui.FindBox(), "msgbox_text")));
+                ui.Do(() => Ui.FindBox().Close());
             }
         }
     }

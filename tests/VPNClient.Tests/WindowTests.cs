@@ -54,7 +54,7 @@ namespace VPNClient.Tests
 
         public PortalFixture()
         {
-            int port = new Uri(SessionManager.ApiBaseUrl).Port;
+            int port = new Uri(Form2.ApiBaseUrl).Port;
             _portal = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(RepoDir(), "stubs", "portal.py") + "\" --port " + port)
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             _portal.StandardOutput.ReadLine(); // "portal stand-in on ..." once it listens
@@ -142,15 +142,18 @@ namespace VPNClient.Tests
 
         public Form2 Main => Run(() => Application.OpenForms.OfType<Form2>().FirstOrDefault(f => !f.IsDisposed));
 
+        /// <summary>The open message box, if any (on the UI thread).</summary>
+        public static Form FindBox() =>
+            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && !f.IsDisposed);
+
         /// <summary>
         /// Waits for a refresh to finish, closing the result message box it shows (after an
         /// Application.Exit in this shared loop, Mono may end that box's modal loop by itself).
         /// </summary>
         public void WaitForRefresh(Form2 main)
         {
-            Func<Form> box = () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && !f.IsDisposed);
-            Until(() => box() != null || Get<Button>(main, "btnRefresh").Enabled, "refresh");
-            Do(() => box()?.Close());
+            Until(() => FindBox() != null || Get<Button>(main, "btnRefresh").Enabled, "refresh");
+            Do(() => FindBox()?.Close());
             Until(() => Get<Button>(main, "btnRefresh").Enabled, "refresh finished");
         }
 
@@ -204,7 +207,7 @@ namespace VPNClient.Tests
             using (var client = new HttpClient())
             {
                 var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", "demo" }, { "password", "demo123" } });
-                return JObject.Parse(client.PostAsync(SessionManager.ApiBaseUrl + "/app/api_login.php", form).Result.Content.ReadAsStringAsync().Result);
+                return JObject.Parse(client.PostAsync(Form2.ApiBaseUrl + "/app/api_login.php", form).Result.Content.ReadAsStringAsync().Result);
             }
         }
 

@@ -50,13 +50,7 @@ namespace VPNClient
             if (r.Width <= 0 || r.Height <= 0) return;
 
             Color fill = !Enabled ? FillColor : _pressed ? PressFill : _hover ? HoverFill : FillColor;
-            using (GraphicsPath path = DarkTheme.RoundedPath(r, 8))
-            using (var brush = new SolidBrush(fill))
-            using (var pen = new Pen(BorderColor))
-            {
-                g.FillPath(brush, path);
-                g.DrawPath(pen, path);
-            }
+            DarkTheme.FillRounded(g, r, 8, fill, BorderColor);
 
             TextRenderer.DrawText(g, Text, Font, r, Enabled ? ForeColor : DarkTheme.TextMuted,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter |

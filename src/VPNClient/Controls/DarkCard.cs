@@ -32,13 +32,7 @@ namespace VPNClient
             var r = new Rectangle(0, 0, Width - 1, Height - 1);
             if (r.Width <= 0 || r.Height <= 0) return;
 
-            using (GraphicsPath path = DarkTheme.RoundedPath(r, _radius))
-            using (var fill = new SolidBrush(_fill))
-            using (var pen = new Pen(_border))
-            {
-                g.FillPath(fill, path);
-                g.DrawPath(pen, path);
-            }
+            DarkTheme.FillRounded(g, r, _radius, _fill, _border);
 
             if (_glow)
             {

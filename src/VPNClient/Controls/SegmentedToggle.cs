@@ -96,13 +96,7 @@ namespace VPNClient
             var r = new Rectangle(0, 0, Width - 1, Height - 1);
             if (r.Width <= 0 || r.Height <= 0) return;
 
-            using (GraphicsPath path = DarkTheme.RoundedPath(r, 10))
-            using (var fill = new SolidBrush(DarkTheme.InputBg))
-            using (var pen = new Pen(DarkTheme.CardBorder))
-            {
-                g.FillPath(fill, path);
-                g.DrawPath(pen, path);
-            }
+            DarkTheme.FillRounded(g, r, 10, DarkTheme.InputBg, DarkTheme.CardBorder);
 
             for (int i = 0; i < _items.Count; i++)
             {

@@ -31,13 +31,7 @@ namespace VPNClient
             var r = new Rectangle(0, 0, Width - 1, Height - 1);
             if (r.Width <= 0 || r.Height <= 0) return;
 
-            using (GraphicsPath path = DarkTheme.RoundedPath(r, 10))
-            using (var fill = new SolidBrush(DarkTheme.InnerBg))
-            using (var pen = new Pen(DarkTheme.CardBorder))
-            {
-                g.FillPath(fill, path);
-                g.DrawPath(pen, path);
-            }
+            DarkTheme.FillRounded(g, r, 10, DarkTheme.InnerBg, DarkTheme.CardBorder);
             using (var bar = new SolidBrush(_accent))
                 g.FillRectangle(bar, 8, 12, 3, Height - 24);
 
