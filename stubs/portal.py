@@ -7,15 +7,17 @@
 # GET  /app/api_get_wireguard_configs.php?username=...  -> {"success", "configs": [...]}
 # GET  /ip                                     -> the caller's address, plain text
 # GET  /updates/vpnclient.xml                  -> <update><version/><url/><notes/></update>
+# GET  <the data's update url>                 -> the installer stand-in (stubs/installer), built with Mono's mcs
 # Any TCP connection is accepted, so the port also serves as the internet probe target; the VLESS
 # servers' ports (from the data file) accept TCP too, so the ping tile and game mode can measure them.
-import argparse, json, os, socket, sys, threading
+import argparse, json, os, socket, subprocess, sys, tempfile, threading
 from datetime import datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, urlparse
 from xml.sax.saxutils import escape
 
 DATA = {}
+INSTALLER_SOURCE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "installer", "VPNClient-Setup.cs")
 
 
 def account(name):
@@ -60,9 +62,18 @@ def login_answer(username, password):
     }
 
 
+def installer():
+    with tempfile.TemporaryDirectory() as tmp:
+        out = os.path.join(tmp, "VPNClient-Setup.exe")
+        subprocess.run(["mcs", "-out:" + out, INSTALLER_SOURCE], check=True, stdout=sys.stderr)
+        with open(out, "rb") as f:
+            return f.read()
+
+
 class Handler(BaseHTTPRequestHandler):
     def send(self, body, ctype="application/json; charset=utf-8", status=200):
-        data = (json.dumps(body, ensure_ascii=False) if isinstance(body, dict) else body).encode("utf-8")
+        data = body if isinstance(body, bytes) else \
+            (json.dumps(body, ensure_ascii=False) if isinstance(body, dict) else body).encode("utf-8")
         self.send_response(status)
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(data)))
@@ -96,6 +107,8 @@ class Handler(BaseHTTPRequestHandler):
                 download = "http://%s:%d%s" % (self.server.server_address[0], self.server.server_address[1], download)
             self.send("<update><version>%s</version><url>%s</url><notes>%s</notes></update>"
                       % (escape(u.get("version", "")), escape(download), escape(u.get("notes", ""))), "application/xml")
+        elif url.path == DATA.get("update", {}).get("url"):
+            self.send(installer(), "application/octet-stream")
         else:
             self.send({"success": False, "message": "Not found"}, status=404)
 

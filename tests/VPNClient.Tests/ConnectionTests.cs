@@ -177,7 +177,7 @@ namespace VPNClient.Tests
         }
 
         [Fact]
-        public void Update_NewerVersionInTheManifest_Form2OffersIt()
+        public void Update_NewerVersionInTheManifest_Form2OffersIt_YesStartsTheDownloadedInstaller()
         {
             using (var ui = new Ui())
             {
@@ -187,7 +187,9 @@ namespace VPNClient.Tests
                 ui.Until(() => Ui.FindBox() != null, "update offer");
                 Assert.Equal("Update available", ui.Run(() => Ui.FindBox().Text));
                 Assert.Contains("VPN VIET NAM 4.3.0 is available", ui.Run(() => Ui.Get<string>(Ui.FindBox(), "msgbox_text")));
-                ui.Do(() => Ui.FindBox().Close());
+                ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+                // The portal serves the installer stand-in; run from %TEMP%, it logs itself.
+                ui.Until(() => File.Exists(StandInLog) && File.ReadAllText(StandInLog).Contains("VPNClient-Setup-4.3.0.exe (installer stand-in)"), "installer started");
             }
         }
     }
