@@ -1,7 +1,7 @@
 // Stand-in for the program's Windows installer (VPNClient-Setup-<version>.exe), which the portal
 // stand-in serves as the update manifest's download. It installs nothing: it appends one line, its
 // name and the arguments it got, to <ApplicationData>/VPNClient/stand-ins.log (the log the other
-// stand-ins write) and exits 0. Built with Mono's compiler where the stand-ins are laid out:
+// stand-ins write) and exits 0. The portal stand-in builds it with Mono's compiler when it is asked for:
 //   mcs -out:VPNClient-Setup.exe stubs/installer/VPNClient-Setup.cs
 using System;
 using System.IO;
