@@ -93,6 +93,7 @@ namespace VPNClient
         private string coreType;
         private bool tunModeActive;
         private volatile bool _coreRestartInProgress;
+        private volatile bool _connectInProgress;
 
         private string currentServerAddress;
         private string currentServerIp;
@@ -916,7 +917,7 @@ namespace VPNClient
             try
             {
                 IPAddress ip;
-                if (IPAddress.TryParse(domain, out ip))
+                if (string.IsNullOrEmpty(domain) || IPAddress.TryParse(domain, out ip))
                     return domain;
 
                 IPAddress[] addresses = Dns.GetHostAddresses(domain);
@@ -1444,13 +1445,13 @@ namespace VPNClient
 
                 for (int i = 0; i < count; i++)
                 {
-                    IntPtr row = IntPtr.Add(rows, i * 28);
+                    IntPtr row = IntPtr.Add(rows, i * 56);
 
                     uint rawDest = (uint)Marshal.ReadInt32(row, 0);
                     uint rawMask = (uint)Marshal.ReadInt32(row, 4);
                     uint rawNext = (uint)Marshal.ReadInt32(row, 12);
                     uint rawIf = (uint)Marshal.ReadInt32(row, 16);
-                    uint rawMetric = (uint)Marshal.ReadInt32(row, 20);
+                    uint rawMetric = (uint)Marshal.ReadInt32(row, 36);
 
                     ForwardRoute fr = new ForwardRoute
                     {
@@ -1782,6 +1783,8 @@ namespace VPNClient
 
                 int answers = (response[6] << 8) | response[7];
                 int idx = 12;
+                for (int q = (response[4] << 8) | response[5]; q > 0; q--)
+                    idx = SkipDnsName(response, idx) + 4;
 
                 int i = 0;
                 while (i < answers)
@@ -1969,6 +1972,7 @@ namespace VPNClient
 
             try
             {
+                _connectInProgress = true;
                 Log("=== START CONNECTION PROCESS ===");
                 Log($"[TUN-DEBUG] forceTunMode param received: {forceTunMode}");
 
@@ -2356,6 +2360,10 @@ ProcessStarted:
                 Disconnect();
                 return false;
             }
+            finally
+            {
+                _connectInProgress = false;
+            }
         }
 
         private bool IsRealityVerificationFailure()
@@ -2603,6 +2611,12 @@ ProcessStarted:
                     if (_coreRestartInProgress)
                     {
                         Log("   (the core was stopped on purpose for the REALITY fallback)");
+                        return;
+                    }
+
+                    if (_connectInProgress)
+                    {
+                        Log("   (the connection is still being set up: Connect checks the core and handles its exit)");
                         return;
                     }
 

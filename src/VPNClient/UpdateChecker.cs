@@ -152,10 +152,13 @@ namespace VPNClient
             }
         }
 
-        // Downloads the installer from the result's DownloadUrl and launches it.
+        // Downloads the installer from the result's DownloadUrl and launches it, only from the manifest's own server.
         public static void DownloadAndInstall(UpdateCheckResult result)
         {
             if (result == null || string.IsNullOrWhiteSpace(result.DownloadUrl)) return;
+            Uri downloadUri;
+            if (!Uri.TryCreate(result.DownloadUrl, UriKind.Absolute, out downloadUri)
+                || Uri.Compare(downloadUri, new Uri(ManifestUrl), UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0) return;
             lock (_sync)
             {
                 if (_updateInProgress) return;
@@ -164,7 +167,7 @@ namespace VPNClient
             try
             {
                 string tempDir = Path.GetTempPath();
-                string fileName = "VPNClient-Setup-" + result.LatestVersion + ".exe";
+                string fileName = Path.GetFileName("VPNClient-Setup-" + result.LatestVersion + ".exe");
                 string localPath = Path.Combine(tempDir, fileName);
 
                 using (var client = new WebClient())

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -105,6 +106,10 @@ namespace VPNClient.Tests
 
                 Disconnect(ui, main);
                 Assert.Contains("1060", query());
+                // No VLESS server was set up: the route cleanup leaves this machine's own address alone.
+                string log = File.ReadAllText(StandInLog);
+                foreach (IPAddress own in Dns.GetHostAddresses(""))
+                    Assert.DoesNotContain("route delete " + own + "\n", log);
             }
         }
 
@@ -137,6 +142,29 @@ namespace VPNClient.Tests
                 Assert.True(ProxyManager.IsProxyEnabled());
                 Assert.Equal("⚙ Chế độ System Proxy (TUN không khả dụng, đã tự chuyển)", Text(ui, main, "lblConnectionMode"));
             }
+        }
+
+        [Fact]
+        public void Tun_AdapterDoesNotComeUp_TheProxyFallbackIsNoTunnelDrop()
+        {
+            // Wintun present (and, as root, administrator rights): TUN is tried, the stand-in core makes no adapter.
+            string wintun = Path.Combine(Path.GetDirectoryName(CoreConfig), "wintun.dll");
+            File.WriteAllText(wintun, "");
+            AutoStartManager.SetTunModeEnabled(true);
+            try
+            {
+                using (var ui = new Ui())
+                {
+                    Form2 main = WindowTests.OpenMain(ui, Servers("vless_servers"), "[]", Expiry);
+                    int drops = 0;
+                    Ui.Get<SingBoxManager>(main, "SingBoxManager").OnTunnelDropped += (s, e) => drops++;
+                    Connect(ui, main);
+                    Assert.Equal(0, drops);
+                    Assert.False(Core(main).HasExited);
+                    Assert.True(ProxyManager.IsProxyEnabled());
+                }
+            }
+            finally { File.Delete(wintun); }
         }
 
         [Fact]
@@ -182,6 +210,9 @@ namespace VPNClient.Tests
             using (var ui = new Ui())
             {
                 WindowTests.OpenMain(ui, "[]", "[]", Expiry);
+                // A download that is not on the manifest's own server is not run (checked at the end).
+                UpdateChecker.DownloadAndInstall(new UpdateCheckResult
+                    { LatestVersion = "4.3.1", DownloadUrl = "http://localhost:" + new Uri(Form2.ApiBaseUrl).Port + "/download/VPNClient-Setup-4.3.0.exe" });
                 // The update timer's callback, on a worker thread as the timer runs it.
                 Task.Run(() => typeof(UpdateChecker).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null }));
                 ui.Until(() => Ui.FindBox() != null, "update offer");
@@ -190,6 +221,7 @@ namespace VPNClient.Tests
                 ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
                 // The portal serves the installer stand-in; run from %TEMP%, it logs itself.
                 ui.Until(() => File.Exists(StandInLog) && File.ReadAllText(StandInLog).Contains("VPNClient-Setup-4.3.0.exe (installer stand-in)"), "installer started");
+                Assert.DoesNotContain("VPNClient-Setup-4.3.1.exe", File.ReadAllText(StandInLog));
             }
         }
     }

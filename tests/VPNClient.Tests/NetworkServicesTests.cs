@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VPNClient.Tests
@@ -76,6 +81,26 @@ namespace VPNClient.Tests
                 Assert.True(NetworkCleanup.IsBootCleanupTaskInstalled());
             });
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ProbeHostLookup_ReadsTheARecordThatFollowsTheQuestion()
+        {
+            // A resolver on a loopback address answering the query as DNS servers do: the question, then one A record.
+            using (var resolver = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.77"), 53)))
+            {
+                Task.Run(() =>
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    var reply = new List<byte>(resolver.Receive(ref from));
+                    reply[2] = 0x81; reply[3] = 0x80; reply[7] = 1;
+                    reply.AddRange(new byte[] { 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 198, 51, 100, 7 });
+                    resolver.Send(reply.ToArray(), reply.Count, from);
+                });
+                var found = (IEnumerable<string>)typeof(SingBoxManager).GetMethod("QueryDnsA", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "probe.example", "127.0.0.77", 3000 });
+                Assert.Equal(new[] { "198.51.100.7" }, found);
+            }
         }
 
         private static void WithPath(string path, Action body)
