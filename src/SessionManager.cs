@@ -82,7 +82,7 @@ namespace VPNClient
                 return result;
             }
 
-            var parts = stored.Split('|');
+            var parts = stored.Split(new[] { '|' }, 2);
             if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0)
             {
                 result.Reason = LoginReason.CorruptSession;

@@ -60,6 +60,16 @@ namespace VPNClient.Tests
             Assert.Equal("[2]", s.WireguardServersJson);
         }
 
+        [Fact]
+        public void Decide_PasswordHoldingTheSeparator_IsReadBackWhole()
+        {
+            SessionManager.SaveSession("alice", "pa|ss");
+            SessionManager.CacheSuccessfulLogin("alice", "pa|ss", "vless://x", "", "[]", "[]");
+            var s = SessionManager.Decide(false);
+            Assert.True(s.CanStartConnected);
+            Assert.Equal("pa|ss", s.Password);
+        }
+
         [Theory]
         [InlineData("bob", "vless://x")] // the cache belongs to another user
         [InlineData("alice", "")]        // the cache holds no config
