@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -89,6 +90,28 @@ namespace VPNClient.Tests
                 new DarkServerSelector.ServerEntry { Name = "C", Payload = "server-c" }
             });
             Assert.Equal("B2", selector.DisplayText);
+        }
+
+        [Fact]
+        public void DarkServerSelector_OpenList_ShowsANewServerList()
+        {
+            using (var host = new Form())
+            {
+                var selector = new DarkServerSelector { Width = 300 };
+                host.Controls.Add(selector);
+                host.Show();
+                selector.SetEntries(new[] { new DarkServerSelector.ServerEntry { Name = "A", Payload = "a" } });
+                selector.ToggleDropDown();
+                Assert.True(selector.IsDropDownOpen);
+
+                selector.SetEntries(new[]
+                {
+                    new DarkServerSelector.ServerEntry { Name = "B", Payload = "b" },
+                    new DarkServerSelector.ServerEntry { Name = "C", Payload = "c" }
+                });
+                var shown = Ui.Get<List<DarkServerSelector.ServerEntry>>(Ui.Get<Form>(selector, "_popup"), "_items");
+                Assert.Equal(new[] { "B", "C" }, shown.Select(e => e.Name));
+            }
         }
     }
 }

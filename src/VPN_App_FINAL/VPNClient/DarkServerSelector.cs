@@ -460,7 +460,7 @@ namespace VPNClient
 
             public void RefreshItems()
             {
-                SetItems(_items, _selectedIndex);
+                SetItems(_owner._entries, _owner._selectedIndex);
             }
 
             public void SetHighlight(int index)
