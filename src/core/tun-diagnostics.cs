@@ -289,7 +289,12 @@ namespace VPNClient
             try
             {
                 bool serviceRunning = false;
-                try { serviceRunning = Process.GetProcessesByName("mpssvc").Length > 0; }
+                try
+                {
+                    // The firewall service runs inside a shared svchost.exe, so it is asked for by service name.
+                    using (var services = new ManagementObjectSearcher("SELECT State FROM Win32_Service WHERE Name='MpsSvc'"))
+                        serviceRunning = services.Get().Cast<ManagementBaseObject>().Any(s => "Running".Equals(s["State"]));
+                }
                 catch { }
 
                 findings.Add(new TunDiagnostic

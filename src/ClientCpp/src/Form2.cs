@@ -212,7 +212,8 @@ namespace VPNClient
 
                 var existingConfig = savedConfigs.FirstOrDefault(c =>
                     c.UUID == config.UUID && c.Server == config.Server &&
-                    c.Port == config.Port && c.Protocol == config.Protocol);
+                    c.Port == config.Port && c.Protocol == config.Protocol &&
+                    (config.Protocol != "wireguard" || c.RawConfig == config.RawConfig));
                 if (existingConfig != null)
                 {
                     savedConfigs.Remove(existingConfig);
