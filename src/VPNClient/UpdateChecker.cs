@@ -152,7 +152,7 @@ namespace VPNClient
             }
         }
 
-        // Downloads the installer from the result's DownloadUrl and launches it, only from the manifest's own server.
+        // Downloads the installer from the result's DownloadUrl and launches it.
         public static void DownloadAndInstall(UpdateCheckResult result)
         {
             if (result == null || string.IsNullOrWhiteSpace(result.DownloadUrl)) return;
