@@ -479,7 +479,7 @@ namespace VPNClient
         /// Manual connects stay on the normal modal MessageBox path.
         /// </summary>
         private void ReportConnectFailure(string message, string titleKey,
-                                          MessageBoxIcon icon = MessageBoxIcon.Hand)
+                                          MessageBoxIcon icon = MessageBoxIcon.Error)
         {
             try
             {
@@ -493,7 +493,7 @@ namespace VPNClient
                             string tip = message.Length > 63 ? message.Substring(0, 60) + "..." : message;
                             notifyIcon.Text = "VPN Viet Nam";
                             notifyIcon.ShowBalloonTip(5000, "VPN Viet Nam", tip,
-                                icon == MessageBoxIcon.Exclamation ? ToolTipIcon.Warning : ToolTipIcon.Error);
+                                icon == MessageBoxIcon.Warning ? ToolTipIcon.Warning : ToolTipIcon.Error);
                         }
                         catch { }
                     }

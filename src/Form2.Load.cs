@@ -16,10 +16,10 @@ namespace VPNClient
     {
 private void Form2_Load(object sender, EventArgs e)
         {
-            int _authStep = 0;
+            int loadStep = 0;
             try
             {
-                _authStep = 1;
+                loadStep = 1;
                 // Pre-load startup state so the UI renders the real toggle state
                 // immediately instead of painting an unchecked board and flipping it later.
                 gameModeEnabled = AutoStartManager.IsGameModeEnabled();
@@ -28,7 +28,7 @@ private void Form2_Load(object sender, EventArgs e)
                 autoReconnect = new AutoReconnectManager(
                     log: WriteLog,
                     isUserConnected: () => isConnected && shouldMaintainConnection,
-                    isGameMode: () => ReconnectForGameMode());
+                    rebuildTunnel: () => ReconnectForGameMode());
 
 // Hide legacy panels we do not use directly in the new layout.
                 foreach (Control legacy in new Control[] { grpSavedConfigs, grpVlessConfig, grpConnectionInfo, lblCopyright })
@@ -39,12 +39,12 @@ private void Form2_Load(object sender, EventArgs e)
                     if (legacy.Parent != null) legacy.Parent.Controls.Remove(legacy);
                 }
 
-                _authStep = 2;
+                loadStep = 2;
                 BackColor = DarkTheme.AppBg;
                 Size = new Size(880, 900);
                 MinimumSize = new Size(760, 700);
 
-                _authStep = 3;
+                loadStep = 3;
                 // ---- Header (logo + greeting + bell + avatar) ----
                 // Brand logo only. We still create a small hidden lblTitle so the
                 // existing positioning code (which references lblTitle.Right) doesn't crash.
@@ -75,7 +75,7 @@ private void Form2_Load(object sender, EventArgs e)
                 lblTitle.Visible = false;
                 Controls.Add(lblTitle);
 
-                _authStep = 4;
+                loadStep = 4;
                 lblWelcome.TextAlign = ContentAlignment.MiddleLeft;
                 lblWelcome.AutoSize = false;
                 lblWelcome.Size = new Size(420, 22);
@@ -84,7 +84,7 @@ private void Form2_Load(object sender, EventArgs e)
                 lblWelcome.ForeColor = DarkTheme.TextMuted;
                 lblWelcome.BackColor = Color.Transparent;
 
-                _authStep = 5;
+                loadStep = 5;
                 btnNotify = new IconButton();
                 btnNotify.Name = "btnNotify";
                 btnNotify.Glyph = "🔔";  // bell
@@ -108,7 +108,7 @@ private void Form2_Load(object sender, EventArgs e)
                 lblAvatar.BackColor = DarkTheme.Primary;
                 Controls.Add(lblAvatar);
 
-                _authStep = 6;
+                loadStep = 6;
                 // ---- Hero "Chọn server VPN" card ----
                 panelSelection = new DarkCard
                 {
@@ -123,7 +123,7 @@ private void Form2_Load(object sender, EventArgs e)
                 panelSelection.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
                 Controls.Add(panelSelection);
 
-                _authStep = 7;
+                loadStep = 7;
                 lblServerSelect = new Label();
                 lblServerSelect.Text = T("selectServer");
                 lblServerSelect.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
@@ -258,7 +258,7 @@ private void Form2_Load(object sender, EventArgs e)
                 chkGameMode.CheckedChanged += ChkGameMode_CheckedChanged;
                 panelSelection.Controls.Add(chkGameMode);
 
-                _authStep = 8;
+                loadStep = 8;
                 // ---- Connection status & action card ----
                 var existingActionPanel = panelButtons;
                 if (existingActionPanel != null && existingActionPanel.Parent != null)
@@ -316,7 +316,7 @@ private void Form2_Load(object sender, EventArgs e)
                 picStatus.TabStop = false;
                 panelButtons.Controls.Add(picStatus);
 
-                _authStep = 9;
+                loadStep = 9;
                 lblStatusLabel = new Label();
                 lblStatusLabel.Name = "lblStatusLabel";
                 lblStatusLabel.Text = T("status");
@@ -454,7 +454,7 @@ private void Form2_Load(object sender, EventArgs e)
                 tileIP.Size = new Size(190, 56);
                 panelStats.Controls.Add(tileIP);
 
-                _authStep = 10;
+                loadStep = 10;
                 // ---- Chart card ----
                 panelChart = new DarkCard
                 {
@@ -482,7 +482,7 @@ private void Form2_Load(object sender, EventArgs e)
                 trafficChart.DurationTabLabel = T("timeTab");
                 panelChart.Controls.Add(trafficChart);
 
-                _authStep = 11;
+                loadStep = 11;
                 // ---- Legacy connection info panel — kept hidden.
                 grpConnectionInfo.Location = new Point(28, 820);
                 grpConnectionInfo.Size = new Size(824, 130);
@@ -526,7 +526,7 @@ private void Form2_Load(object sender, EventArgs e)
                 lblDurationValue.Name = "lblDurationValue";
                 grpConnectionInfo.Controls.Add(lblDurationValue);
 
-                _authStep = 12;
+                loadStep = 12;
                 // ---- Footer row ----
                 var existingFooter = panelFooter;
                 if (existingFooter != null && existingFooter.Parent != null)
@@ -763,7 +763,7 @@ private void Form2_Load(object sender, EventArgs e)
                         AppDomain.CurrentDomain.BaseDirectory, "vpnclient.log");
                     System.IO.File.AppendAllText(logPath,
                         string.Format("[FORM2-LOAD-ERROR step {0}] {1}\r\n{2}\r\n\r\n",
-                            _authStep, ex.Message, ex.StackTrace));
+                            loadStep, ex.Message, ex.StackTrace));
                 }
                 catch { }
 
@@ -773,7 +773,7 @@ private void Form2_Load(object sender, EventArgs e)
                     {
                         MessageBox.Show(
                             string.Format("Lỗi khởi tạo Form2 ở bước {0}:\n\n{1}\n\nChi tiết đã được ghi vào Debug output.",
-                                _authStep, ex.Message),
+                                loadStep, ex.Message),
                             "Lỗi",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Error);

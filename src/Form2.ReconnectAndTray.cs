@@ -1135,7 +1135,7 @@ namespace VPNClient
                     autoReconnect.Stop();
                 }
                 // Disconnect and reconnect in the background; this method stays synchronous.
-                _ = DisconnectVLESSAsync();
+                _ = ReconnectVLESSAsync();
                 return true;
             }
             catch (Exception ex)
@@ -1145,7 +1145,7 @@ namespace VPNClient
             }
         }
 
-        private async Task DisconnectVLESSAsync()
+        private async Task ReconnectVLESSAsync()
         {
             try
             {

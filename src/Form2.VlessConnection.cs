@@ -847,11 +847,11 @@ namespace VPNClient
                 }
 
                 // Disconnect on a background thread
-                var xrayRef = SingBoxManager;
+                var singBoxRef = SingBoxManager;
                 var wgRef = wireGuardManager;
                 await Task.Run(() =>
                 {
-                    try { if (xrayRef != null) xrayRef.Disconnect(); } catch (Exception) { }
+                    try { if (singBoxRef != null) singBoxRef.Disconnect(); } catch (Exception) { }
                     try { if (wgRef != null) wgRef.Disconnect("wg0", true); } catch (Exception) { }
                 });
 

@@ -207,12 +207,12 @@ namespace VPNClient
         {
             // The cache is written through the same DPAPI-protected storage as the
             // credentials themselves.
-            string usernameHash = ComputeSha256(password ?? "");
+            string passwordHash = ComputeSha256(password ?? "");
             string ts = DateTime.UtcNow.ToString("O");
 
             string line = string.Join("|",
                 username,
-                usernameHash,
+                passwordHash,
                 ts,
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(vlessConfig ?? "")),
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(wireguardConfig ?? "")),

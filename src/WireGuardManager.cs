@@ -224,8 +224,8 @@ namespace VPNClient
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.Verb = "runas";
 
-                Process p2 = Process.Start(psi);
-                p2?.WaitForExit(5000);
+                Process p = Process.Start(psi);
+                p?.WaitForExit(5000);
 
                 bool success = false;
                 for (int i = 0; i < 5; i++)

@@ -26,11 +26,11 @@ namespace VPNClient
         private readonly object _sync = new object();
         private CancellationTokenSource _cts;
 
-        public AutoReconnectManager(Action<string> log, Func<bool> isUserConnected, Func<bool> isGameMode)
+        public AutoReconnectManager(Action<string> log, Func<bool> isUserConnected, Func<bool> rebuildTunnel)
         {
             _log = log;
             _isUserConnected = isUserConnected;
-            _rebuildTunnel = isGameMode;
+            _rebuildTunnel = rebuildTunnel;
             _context = SynchronizationContext.Current;
         }
 

@@ -120,7 +120,7 @@ namespace VPNClient
 
         private int AddSwitch(Control parent, ref DarkCheckBox box, string caption, string description, int width, int y)
         {
-            var capLabel = new DarkCheckBox
+            var checkBox = new DarkCheckBox
             {
                 Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
                 ForeColor = DarkTheme.TextPrimary,
@@ -128,18 +128,18 @@ namespace VPNClient
                 Size = new Size(280, 22),
                 Cursor = Cursors.Hand
             };
-            capLabel.Text = caption;
-            capLabel.ApplyAutoSize();
-            capLabel.Location = new Point(0, y);
-            parent.Controls.Add(capLabel);
+            checkBox.Text = caption;
+            checkBox.ApplyAutoSize();
+            checkBox.Location = new Point(0, y);
+            parent.Controls.Add(checkBox);
 
             int descHeight = MeasureParagraphHeight(description, width - 26, 8.5F);
             var descLabel = MakeDescription(description, width - 26, descHeight);
             descLabel.Location = new Point(26, y + 22);
             parent.Controls.Add(descLabel);
 
-            capLabel.CheckedChanged += (s, e) => OnSwitchChanged(capLabel);
-            box = capLabel;
+            checkBox.CheckedChanged += (s, e) => OnSwitchChanged(checkBox);
+            box = checkBox;
             return y + 22 + descHeight + 10;
         }
 

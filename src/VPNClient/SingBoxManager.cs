@@ -791,7 +791,7 @@ namespace VPNClient
                 }
             }
 
-            public bool IsTunModeActive()
+            public bool IsRunningAsAdministrator()
             {
                 try
                 {
@@ -1131,7 +1131,7 @@ namespace VPNClient
                             }
                         }),
                         Task.Run(() => RemoveOwnSplitRoutes(preserveNextHop: true)),
-                        Task.Run(() => RemoveNcsibypassRoutes(null)),
+                        Task.Run(() => RemoveNcsiBypassRoutes(null)),
                         Task.Run(() => RunSystemCommand("netsh", "interface ipv6 delete route ::/0 interface=\"VPN Viet Nam\"", ignoreError: true))
                     );
 
@@ -1154,7 +1154,7 @@ namespace VPNClient
                             "No usable physical gateway or TUN interface; refusing to install incomplete routing");
                     }
 
-                    AddNcsibypassRoutes(gateway);
+                    AddNcsiBypassRoutes(gateway);
 
                     if (serverIpValid)
                         RunSystemCommand("route", $"add {serverIp} mask 255.255.255.255 {gateway} metric 1", false);
@@ -1562,7 +1562,7 @@ namespace VPNClient
             return false;
         }
 
-        private void AddNcsibypassRoutes(string gateway)
+        private void AddNcsiBypassRoutes(string gateway)
         {
 
             if (string.IsNullOrEmpty(gateway))
@@ -1572,7 +1572,7 @@ namespace VPNClient
                 return;
             }
 
-            List<string> targets = GetNcsibypassTargets();
+            List<string> targets = GetNcsiBypassTargets();
 
             Log("🔧 Adding NCSI bypass routes (so Windows reports 'Internet access')...");
 
@@ -1668,7 +1668,7 @@ namespace VPNClient
             return servers;
         }
 
-        private static List<string> GetNcsibypassTargets()
+        private static List<string> GetNcsiBypassTargets()
         {
             List<string> targets = new List<string>();
 
@@ -1687,7 +1687,7 @@ namespace VPNClient
                     targets.Add(ip);
             }
 
-            foreach (string ip in GetNcsibypassProbeAddresses())
+            foreach (string ip in GetNcsiBypassProbeAddresses())
             {
                 if (!targets.Contains(ip))
                     targets.Add(ip);
@@ -1702,7 +1702,7 @@ namespace VPNClient
             return targets;
         }
 
-        private static List<string> GetNcsibypassProbeAddresses()
+        private static List<string> GetNcsiBypassProbeAddresses()
         {
             List<string> addresses = new List<string>();
 
@@ -1863,9 +1863,9 @@ namespace VPNClient
             return offset;
         }
 
-        private void RemoveNcsibypassRoutes(string gateway)
+        private void RemoveNcsiBypassRoutes(string gateway)
         {
-            foreach (string ip in GetNcsibypassTargets())
+            foreach (string ip in GetNcsiBypassTargets())
             {
                 if (!string.IsNullOrEmpty(gateway))
                     RunSystemCommand("route", $"delete {ip} mask 255.255.255.255 {gateway}", ignoreError: true);
@@ -1957,7 +1957,7 @@ namespace VPNClient
 
                 RunSystemCommand("netsh", "interface ipv6 delete route ::/0 interface=\"VPN Viet Nam\"", ignoreError: true);
 
-                RemoveNcsibypassRoutes(null);
+                RemoveNcsiBypassRoutes(null);
                 Log("✅ TUN routing cleaned up.");
             }
             catch { }
@@ -3412,12 +3412,12 @@ ProcessStarted:
 
         private void Log(string message)
         {
-            string timestamp = $"[{DateTime.Now:HH:mm:ss}] {message}";
-            OnLog?.Invoke(this, timestamp);
+            string line = $"[{DateTime.Now:HH:mm:ss}] {message}";
+            OnLog?.Invoke(this, line);
 
             try
             {
-                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vpnclient.log"), timestamp + Environment.NewLine);
+                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vpnclient.log"), line + Environment.NewLine);
             }
             catch { }
         }

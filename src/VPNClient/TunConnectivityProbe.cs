@@ -39,8 +39,8 @@ namespace VPNClient
             /* Route checks first (cheap, no network traffic). */
             var local = IPAddress.Parse(address);
             uint selected;
-            var literalRoute = BitConverter.ToUInt32(IPAddress.Parse("1.1.1.1").GetAddressBytes(), 0);
-            if (GetBestInterface(literalRoute, out selected) != 0 || selected != interfaceIndex)
+            var destination = BitConverter.ToUInt32(IPAddress.Parse("1.1.1.1").GetAddressBytes(), 0);
+            if (GetBestInterface(destination, out selected) != 0 || selected != interfaceIndex)
                 throw new IOException("The active IPv4 route does not select TUN");
             CheckIpv6Route(interfaceIndex);
 

@@ -112,13 +112,13 @@ namespace VPNClient
             if (string.IsNullOrWhiteSpace(candidate)) return false;
             if (string.IsNullOrWhiteSpace(current)) return true;
 
-            string[] cParts = candidate.Trim().TrimStart('v', 'V').Split('.');
-            string[] cCur = current.Trim().TrimStart('v', 'V').Split('.');
-            int len = Math.Max(cParts.Length, cCur.Length);
+            string[] candidateParts = candidate.Trim().TrimStart('v', 'V').Split('.');
+            string[] currentParts = current.Trim().TrimStart('v', 'V').Split('.');
+            int len = Math.Max(candidateParts.Length, currentParts.Length);
             for (int i = 0; i < len; i++)
             {
-                int a = (i < cParts.Length) ? ParseSegment(cParts[i]) : 0;
-                int b = (i < cCur.Length) ? ParseSegment(cCur[i]) : 0;
+                int a = (i < candidateParts.Length) ? ParseSegment(candidateParts[i]) : 0;
+                int b = (i < currentParts.Length) ? ParseSegment(currentParts[i]) : 0;
                 if (a > b) return true;
                 if (a < b) return false;
             }

@@ -13,7 +13,7 @@ namespace VPNClient.Tests
             return Task.Run(() => new AutoReconnectManager(
                 log: _ => { },
                 isUserConnected: connected,
-                isGameMode: () => { rebuilt.Set(); return true; })).Result;
+                rebuildTunnel: () => { rebuilt.Set(); return true; })).Result;
         }
 
         [Fact]
