@@ -64,7 +64,7 @@ namespace VPNClient
             if (lblCopyright != null)
                 lblCopyright.Text = T("copyright");
             if (lblVersion != null)
-                ((TextBox)lblVersion).Text = T("version");
+                lblVersion.Text = T("version");
             if (rdoVless != null) rdoVless.Text = T("vlessMode");
             if (rdoWireguard != null) rdoWireguard.Text = T("wireguardMode");
             if (chkAutoStart != null) chkAutoStart.Text = T("autoStart");

@@ -630,10 +630,9 @@ private void Form2_Load(object sender, EventArgs e)
                 // Validate session against server in the background.
                 if (!IsDisposed && !string.IsNullOrWhiteSpace(loggedInUsername))
                 {
-                    var selfRef = this;
                     _ = Task.Run(async () =>
                     {
-                        try { await selfRef.ValidateSessionAsync(); }
+                        try { await ValidateSessionAsync(); }
                         catch (Exception ex) { WriteLog("Form2_Load: session validation skipped: " + ex.Message); }
                     });
                 }
@@ -755,7 +754,6 @@ private void Form2_Load(object sender, EventArgs e)
             }
             catch (Exception ex)
             {
-                var inner = ex.InnerException;
                 // Log full traceback to file
                 try
                 {

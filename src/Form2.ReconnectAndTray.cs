@@ -472,7 +472,7 @@ namespace VPNClient
             if (networkCheckTimer != null)
                 networkCheckTimer.Interval = 500;
 
-            bool networkReady = await WaitForUsableNetworkAfterResume();
+            await WaitForUsableNetworkAfterResume();
             if (this.IsDisposed || IsLoggingOut)
                 return;
 

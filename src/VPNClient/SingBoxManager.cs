@@ -1386,7 +1386,7 @@ namespace VPNClient
 
                 foreach (ForwardRoute r in routes)
                 {
-                    if ((long)r.InterfaceIndex != interfaceIndex)
+                    if (r.InterfaceIndex != interfaceIndex)
                     {
                         continue;
                     }
@@ -1918,8 +1918,7 @@ namespace VPNClient
                 {
                     try
                     {
-                        int ifaceIndex = tunIndex;
-                        SetInterfaceIndex((uint)ifaceIndex, (uint)ifaceIndex);
+                        SetInterfaceIndex((uint)tunIndex, (uint)tunIndex);
                     }
                     catch { }
 
