@@ -647,7 +647,7 @@ namespace VPNClient
                     {
                         using (Font f = new Font("Segoe UI", 8f, FontStyle.Bold))
                         using (SolidBrush tx = new SolidBrush(DarkTheme.TextMuted))
-                            g.DrawString(it.Name.ToUpperInvariant(), f, tx, 14, y + 9);
+                            g.DrawString(it.Name.ToUpperInvariant(), f, tx, ItemPadding, y + 9);
                         using (Pen hline = new Pen(Color.FromArgb(30, 41, 59)))
                             g.DrawLine(hline, ItemPadding, y + rowH - 2, outer.Right - ItemPadding, y + rowH - 2);
                     }

@@ -835,7 +835,7 @@ namespace VPNClient
                     return;
                 }
 
-                string staleName = stale.Name ?? "VPN Viet Nam";
+                string staleName = stale.Name ?? TunnelAdapter.Name;
                 Log($"⚠️ Found leftover adapter '{staleName}' (status: {stale.OperationalStatus}). Removing…");
 
                 RunSystemCommand("netsh", $"interface set interface \"{staleName}\" admin=disable", true);
@@ -1102,7 +1102,7 @@ namespace VPNClient
                     }
 
                     TunInterfaceTuner.Result tuneResult =
-                        TunInterfaceTuner.Tune("VPN Viet Nam", Log);
+                        TunInterfaceTuner.Tune(TunnelAdapter.Name, Log);
                     Log("   ℹ️ TUN adapter prepared (" + tuneResult.Summary + ")");
                     if (!tuneResult.NextHopReachable)
                     {
@@ -2855,8 +2855,8 @@ ProcessStarted:
                 {
                     ["type"] = "tun",
                     ["tag"] = "tun-in",
-                    ["interface_name"] = "VPN Viet Nam",
-                    ["address"] = new JArray("10.0.0.2/24", "10.0.0.1/24"),
+                    ["interface_name"] = TunnelAdapter.Name,
+                    ["address"] = new JArray(TunClientAddress, "10.0.0.1/24"),
                     ["mtu"] = gameMode ? 1500 : 1400,
                     ["stack"] = "system",
                     ["strict_route"] = false,
