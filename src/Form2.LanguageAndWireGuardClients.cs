@@ -16,7 +16,6 @@ namespace VPNClient
 {
     public partial class Form2 : Form
     {
-        // Update language method to include version label
         private void UpdateLanguage()
         {
             if (lblWelcome != null)

@@ -108,7 +108,7 @@ namespace VPNClient
         /// </summary>
         private const int ProbeTimeoutMs = 1500;
 
-        // VPNCLIENT_PROBE_TARGET ("host:port") points the probe at one other host; default unchanged.
+        // VPNCLIENT_PROBE_TARGET ("host:port") points the probe at one other host; unset, the resolvers below are probed on port 443.
         private static readonly string ProbeTargetSetting = Environment.GetEnvironmentVariable("VPNCLIENT_PROBE_TARGET");
         internal static readonly int ProbePort = ProbeTargetSetting == null ? 443 : int.Parse(ProbeTargetSetting.Substring(ProbeTargetSetting.LastIndexOf(':') + 1));
 
