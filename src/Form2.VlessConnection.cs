@@ -372,7 +372,7 @@ namespace VPNClient
             {
                 string decoded = Uri.UnescapeDataString(fragment);
                 config.Remark = decoded;
-                string[] parts = decoded.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = decoded.Split(new char[] { '\t', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 
                 // Format: REMARK TAB NAME TAB LOCATION TAB PROVIDER TAB START_DATE TAB EXPIRE_DATE
                 
