@@ -86,10 +86,10 @@ namespace VPNClient
                 if (File.Exists(sysWg))
                 {
                     string localWg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WG_DIR, "wireguard.exe");
-                    try { File.Copy(sysWg, localWg, true); } catch { }
+                    try { File.Copy(sysWg, localWg, true); } catch { return false; }
                     return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
@@ -106,6 +106,7 @@ namespace VPNClient
                 Process p = Process.Start(psi);
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit(2000);
+                p.Dispose();
                 return output.Contains("RUNNING");
             }
             catch { return false; }
@@ -128,6 +129,7 @@ namespace VPNClient
                 string output = p.StandardOutput.ReadToEnd();
                 string error = p.StandardError.ReadToEnd();
                 p.WaitForExit(2000);
+                p.Dispose();
                 
                 // Nếu lỗi do không tìm thấy service (mã lỗi 1060)
                 if (error.Contains("1060") || output.Contains("1060")) return false;
@@ -240,8 +242,8 @@ namespace VPNClient
                     return false;
                 }
 
-                OnConnectionStatusChanged?.Invoke(this, true);
                 _isConnected = true;
+                OnConnectionStatusChanged?.Invoke(this, true);
                 return true;
             }
             catch (Exception)

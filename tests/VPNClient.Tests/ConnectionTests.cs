@@ -101,8 +101,12 @@ namespace VPNClient.Tests
             {
                 Form2 main = WindowTests.OpenMain(ui, "[]", Servers("wireguard_servers"), Expiry);
                 ui.Do(() => Ui.Get<SegmentedToggle>(main, "protocolToggle").SelectedIndex = 1);
+                var wireGuard = Ui.Get<WireGuardManager>(main, "wireGuardManager");
+                bool? connectedInEvent = null;
+                wireGuard.OnConnectionStatusChanged += (s, up) => { if (up) connectedInEvent = wireGuard.IsConnected; };
                 Connect(ui, main);
                 Assert.Contains("RUNNING", query());
+                Assert.True(connectedInEvent);
 
                 Disconnect(ui, main);
                 Assert.Contains("1060", query());
