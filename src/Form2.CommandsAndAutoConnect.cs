@@ -945,6 +945,8 @@ namespace VPNClient
             }
 
             UpdateChecker.DownloadAndInstall(result);
+            if (!string.IsNullOrEmpty(result.Error))
+                MessageBox.Show(this, "The update could not be installed: " + result.Error, "Update failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         private void BtnSecurity_Click(object sender, EventArgs e)

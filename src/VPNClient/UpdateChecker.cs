@@ -183,8 +183,9 @@ namespace VPNClient
                 };
                 Process.Start(processInfo);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                result.Error = ex.Message;
             }
             finally
             {

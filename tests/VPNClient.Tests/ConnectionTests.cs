@@ -213,7 +213,7 @@ namespace VPNClient.Tests
         {
             using (var ui = new Ui())
             {
-                WindowTests.OpenMain(ui, "[]", "[]", Expiry);
+                Form2 main = WindowTests.OpenMain(ui, "[]", "[]", Expiry);
                 // A download that is not on the manifest's own server is not run (checked at the end).
                 UpdateChecker.DownloadAndInstall(new UpdateCheckResult
                     { LatestVersion = "4.3.1", DownloadUrl = "http://localhost:" + new Uri(Form2.ApiBaseUrl).Port + "/download/VPNClient-Setup-4.3.0.exe" });
@@ -226,6 +226,13 @@ namespace VPNClient.Tests
                 // The portal serves the installer stand-in; run from %TEMP%, it logs itself.
                 ui.Until(() => File.Exists(StandInLog) && File.ReadAllText(StandInLog).Contains("VPNClient-Setup-4.3.0.exe (installer stand-in)"), "installer started");
                 Assert.DoesNotContain("VPNClient-Setup-4.3.1.exe", File.ReadAllText(StandInLog));
+
+                // A download the portal does not have: the failure is shown, not dropped.
+                ui.Post(() => Ui.Call(main, "HandleUpdateAvailable", new UpdateCheckResult { LatestVersion = "4.3.2", DownloadUrl = Form2.ApiBaseUrl + "/download/missing.exe" }));
+                ui.Until(() => Ui.FindBox() != null, "update offer");
+                ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+                ui.Until(() => Ui.FindBox()?.Text == "Update failed", "update failure shown");
+                ui.Do(() => Ui.FindBox().Close());
             }
         }
     }
