@@ -392,7 +392,7 @@ namespace VPNClient
                 {
                     ServerItem item = wireguard ? BuildWireGuardServerItem(entry) : BuildVlessServerItem(entry);
                     if (item == null || IsServerExpired(item)) continue;
-                    if (previous != null && item.Name == previous.Name)
+                    if (previous != null && item.Name == previous.Name && item.Config == previous.Config)
                         selectIndex = cmbServerSelect.Items.Count;
                     cmbServerSelect.Items.Add(item);
                 }

@@ -152,6 +152,7 @@ namespace VPNClient
                 {
                     txtVlessConfig.Text = clipboardText;
                     txtVlessConfig.ForeColor = Color.Black;
+                    e.SuppressKeyPress = true;
                 }
             }
         }
@@ -356,7 +357,7 @@ namespace VPNClient
             string[] pairs = query.Split('&');
             foreach (string pair in pairs)
             {
-                string[] keyValue = pair.Split('=');
+                string[] keyValue = pair.Split(new[] { '=' }, 2);
                 if (keyValue.Length == 2)
                 {
                     result[keyValue[0].ToLower()] = Uri.UnescapeDataString(keyValue[1]);

@@ -314,6 +314,25 @@ namespace VPNClient.Tests
         }
 
         [Fact]
+        public void ServerSelector_PickingOneOfTwoSameNamedServers_SelectsThatOne()
+        {
+            var vless = new JArray(
+                new JObject { ["name"] = "Cùng tên", ["config"] = "vless://u@10.0.0.1:443" },
+                new JObject { ["name"] = "Cùng tên", ["config"] = "vless://u@10.0.0.2:443" });
+            using (var ui = new Ui())
+            {
+                Form2 main = OpenMain(ui, vless.ToString(), "[]", new DateTime(2099, 12, 31));
+                ComboBox combo = ui.Run(() => Ui.Get<ComboBox>(main, "cmbServerSelect"));
+                DarkServerSelector selector = ui.Run(() => Ui.Get<DarkServerSelector>(main, "serverSelector"));
+                ui.Do(() => selector.SelectByIndex(2));
+                Assert.Equal(1, ui.Run(() => combo.SelectedIndex));
+                ui.Do(() => selector.SelectByIndex(1));
+                ui.Do(() => Ui.Call(main, "PopulateServerDropdown")); // as a refresh or a tab switch fills it again
+                Assert.Equal(0, ui.Run(() => combo.SelectedIndex));
+            }
+        }
+
+        [Fact]
         public void LanguageButton_CyclesViEnZh_AndTheTextsFollow()
         {
             using (var ui = new Ui())
@@ -357,6 +376,8 @@ namespace VPNClient.Tests
                 Assert.Equal(new object[] { "6f1c2a7e-3b7d-4c1e-9a55-2d8e4b1f0a11", "127.0.0.1", 18444, "ws", "demo", new DateTime(2099, 12, 31, 23, 59, 59) },
                     new[] { p("UUID"), p("Server"), p("Port"), p("Type"), p("Username"), p("ExpireDate") });
                 Assert.Null(ui.Run(() => Ui.Call(main, "ParseSingleVlessUrl", "vless://no-host-part")));
+                parsed = ui.Run(() => Ui.Call(main, "ParseSingleVlessUrl", "vless://u@10.0.0.1:443?pbk=key="));
+                Assert.Equal("key=", p("PublicKey")); // a value holding '='
 
                 Label expiry = ui.Run(() => Ui.Get<Label>(main, "lblExpiryValue"));
                 ui.Do(() => Ui.Call(main, "UpdateExpiryDisplay"));
