@@ -21,6 +21,7 @@ namespace VPNClient
         private const int MaxRotatedFiles = 5;
 
         private static readonly List<string> Secrets = new List<string>();
+        private static readonly object WriteLock = new object();
 
         private static string LogDirectory
         {
@@ -129,11 +130,14 @@ namespace VPNClient
             {
                 try
                 {
-                    RotateIfNeeded(path);
-                    using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                    using (var sw = new StreamWriter(fs, new UTF8Encoding(false)))
+                    lock (WriteLock)
                     {
-                        sw.WriteLine(line);
+                        RotateIfNeeded(path);
+                        using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                        using (var sw = new StreamWriter(fs, new UTF8Encoding(false)))
+                        {
+                            sw.WriteLine(line);
+                        }
                     }
                     return;
                 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VPNClient.Tests
@@ -29,6 +31,14 @@ namespace VPNClient.Tests
             string log = ReadLog();
             Assert.Contains(tag + " login with ***", log);
             Assert.Contains(tag + " forgotten " + secret, log);
+        }
+
+        [Fact]
+        public void Info_FromSeveralThreadsAtOnce_KeepsEveryLine()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            Parallel.For(0, 400, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i => AppLog.Info("TEST", tag + " line " + i));
+            Assert.Equal(400, ReadLog().Split('\n').Count(l => l.Contains(tag + " line ")));
         }
 
         [Fact]
