@@ -190,6 +190,8 @@ namespace VPNClient
             Focus();
             // Non-interactive while locked — the padlock icon is the only cue.
             if (_locked) return;
+            // The click that deactivated (and so closed) the open list must not reopen it.
+            if ((DateTime.UtcNow - _popupDeactivatedAt).TotalMilliseconds < 250) return;
             ToggleDropDown();
         }
 
@@ -252,6 +254,7 @@ namespace VPNClient
         // Drop-down (child form)
         // --------------------------------------------------------------
         private DropDownForm _popup;
+        private DateTime _popupDeactivatedAt;
 
         internal bool IsDropDownOpen => _popup != null && _popup.Visible;
 
@@ -500,6 +503,7 @@ namespace VPNClient
             protected override void OnDeactivate(EventArgs e)
             {
                 base.OnDeactivate(e);
+                _owner._popupDeactivatedAt = DateTime.UtcNow;
                 try { Hide(); } catch { }
             }
 

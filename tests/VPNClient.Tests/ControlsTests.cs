@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -111,6 +113,12 @@ namespace VPNClient.Tests
                 });
                 var shown = Ui.Get<List<DarkServerSelector.ServerEntry>>(Ui.Get<Form>(selector, "_popup"), "_items");
                 Assert.Equal(new[] { "B", "C" }, shown.Select(e => e.Name));
+
+                // A click on the selector while the list is open: the list loses activation first, then the click.
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(Form).GetMethod("OnDeactivate", flags).Invoke(Ui.Get<Form>(selector, "_popup"), new object[] { EventArgs.Empty });
+                typeof(Control).GetMethod("OnMouseDown", flags).Invoke(selector, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) });
+                Assert.False(selector.IsDropDownOpen);
             }
         }
     }
