@@ -119,6 +119,7 @@ namespace VPNClient
                     Detail = "The application could not locate the folder that holds sing-box.exe.",
                     Remedy = "Reinstall the application."
                 });
+                Log(log, findings[findings.Count - 1]);
             }
             else
             {

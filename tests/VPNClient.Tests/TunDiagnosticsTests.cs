@@ -27,6 +27,15 @@ namespace VPNClient.Tests
         }
 
         [Fact]
+        public void RunAll_WithoutCoreDirectory_LogsOneLinePerFinding()
+        {
+            var lines = new List<string>();
+            var findings = TunDiagnostics.RunAll("", lines.Add);
+            Assert.Contains(findings, f => f.Id == "core-dir" && f.IsBlocking);
+            Assert.Equal(findings.Count, lines.Count);
+        }
+
+        [Fact]
         public void BuildUserMessage_NoBlockingAndNoFallback()
         {
             string msg = TunDiagnostics.BuildUserMessage(new List<TunDiagnostic>(), false);
