@@ -291,11 +291,20 @@ namespace VPNClient
             if (this.IsDisposed) return;
             if (chkAutoConnect == null) return;
 
+            bool saved;
             try
             {
-                AutoStartManager.SetAutoConnect(chkAutoConnect.Checked);
+                saved = AutoStartManager.SetAutoConnect(chkAutoConnect.Checked);
             }
-            catch (Exception) { /* Bỏ qua lỗi ghi cấu hình để tránh crash UI */ }
+            catch (Exception) { saved = false; /* Bỏ qua lỗi ghi cấu hình để tránh crash UI */ }
+
+            if (!saved)
+            {
+                // Không lưu được: trả ô về trạng thái đã lưu, ngắt sự kiện để tránh loop
+                chkAutoConnect.CheckedChanged -= ChkAutoConnect_CheckedChanged;
+                chkAutoConnect.Checked = !chkAutoConnect.Checked;
+                chkAutoConnect.CheckedChanged += ChkAutoConnect_CheckedChanged;
+            }
 
             // Lưu lại phiên hiện tại để Auto-connect dùng đúng máy chủ
             SaveLastSession();
@@ -637,8 +646,8 @@ namespace VPNClient
             if (item == null) return;
             int index = cmbServerSelect.Items.IndexOf(item);
             if (index < 0) return;
-            cmbServerSelect.SelectedIndex = index;
-            CmbServerSelect_SelectedIndexChanged(cmbServerSelect, EventArgs.Empty);
+            if (cmbServerSelect.SelectedIndex != index) cmbServerSelect.SelectedIndex = index;
+            else CmbServerSelect_SelectedIndexChanged(cmbServerSelect, EventArgs.Empty);
         }
 
         /// <summary>
