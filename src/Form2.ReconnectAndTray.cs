@@ -974,7 +974,7 @@ namespace VPNClient
                 }
 
                 // Dispose old icon AFTER creating new one
-                if (oldIcon != null && oldIcon.Handle != IntPtr.Zero)
+                if (oldIcon != null && oldIcon != notifyIcon.Icon && oldIcon.Handle != IntPtr.Zero)
                 {
                     try
                     {

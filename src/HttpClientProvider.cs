@@ -118,7 +118,7 @@ namespace VPNClient
                         | DecompressionMethods.Deflate
                 };
 
-                var client = new HttpClient(handler, false);
+                var client = new HttpClient(handler, true);
                 client.Timeout = TimeSpan.FromSeconds(15);
                 client.DefaultRequestHeaders.Add("User-Agent", "VPNClient/4.2.9");
                 return client;

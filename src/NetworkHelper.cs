@@ -251,6 +251,7 @@ namespace VPNClient
             if (TryGetDefaultRouteGateway(out routeGateway, out routeIfIndex))
             {
                 var nic = GetUsablePhysicalAdapters()
+                    .OrderByDescending(n => NetworkStateMonitor.GetInterfaceIndex(n) == routeIfIndex)
                     .FirstOrDefault(n => GetGateway(n) == routeGateway);
 
                 if (nic != null)

@@ -354,7 +354,7 @@ namespace VPNClient
                     // 401/403 is the unambiguous "your session is no longer valid" answer.
                     res.Expired = response.StatusCode == System.Net.HttpStatusCode.Unauthorized
                                || response.StatusCode == System.Net.HttpStatusCode.Forbidden
-                               || !ok && json["error"] != null;
+                               || !ok && json["error"] != null && (int)response.StatusCode < 500;
 
                     res.Success = ok;
                     res.VlessConfig = GetText(json, "vless_config");

@@ -1043,6 +1043,7 @@ namespace VPNClient
                     Log("   ⚠️ '" + fileName + "' did not finish in 8 s — continuing");
                     try { p.Kill(); } catch { }
                 }
+                p?.Dispose();
             }
             catch (Exception ex)
             {
