@@ -280,7 +280,7 @@ namespace VPNClient
                 for (int i = 0; i < cmbServerSelect.Items.Count; i++)
                 {
                     var comboItem = cmbServerSelect.Items[i] as ServerItem;
-                    if (comboItem != null && comboItem == selectedItem)
+                    if (comboItem == selectedItem)
                     {
                         if (cmbServerSelect.SelectedIndex != i)
                             cmbServerSelect.SelectedIndex = i;

@@ -53,12 +53,15 @@ namespace VPNClient.Tests
             Assert.Equal("Đã kết nối", Text(ui, main, "lblStatusValue"));
         }
 
+        private static void AnswerYes(Ui ui) =>
+            ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+
         // The power button again, its confirmation answered Yes.
         private static void Disconnect(Ui ui, Form2 main)
         {
             ui.Post(() => Ui.Call(main, "PowerButton_Clicked", null, EventArgs.Empty));
             ui.Until(() => Ui.FindBox() != null, "confirmation");
-            ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+            AnswerYes(ui);
             ui.Until(() => Ui.Get<Label>(main, "lblStatusValue").Text == "Chưa kết nối", "disconnected");
         }
 
@@ -222,7 +225,7 @@ namespace VPNClient.Tests
                 ui.Until(() => Ui.FindBox() != null, "update offer");
                 Assert.Equal("Update available", ui.Run(() => Ui.FindBox().Text));
                 Assert.Contains("VPN VIET NAM 4.3.0 is available", ui.Run(() => Ui.Get<string>(Ui.FindBox(), "msgbox_text")));
-                ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+                AnswerYes(ui);
                 // The portal serves the installer stand-in; run from %TEMP%, it logs itself.
                 ui.Until(() => File.Exists(StandInLog) && File.ReadAllText(StandInLog).Contains("VPNClient-Setup-4.3.0.exe (installer stand-in)"), "installer started");
                 Assert.DoesNotContain("VPNClient-Setup-4.3.1.exe", File.ReadAllText(StandInLog));
@@ -230,7 +233,7 @@ namespace VPNClient.Tests
                 // A download the portal does not have: the failure is shown, not dropped.
                 ui.Post(() => Ui.Call(main, "HandleUpdateAvailable", new UpdateCheckResult { LatestVersion = "4.3.2", DownloadUrl = Form2.ApiBaseUrl + "/download/missing.exe" }));
                 ui.Until(() => Ui.FindBox() != null, "update offer");
-                ui.Do(() => Ui.FindBox().Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+                AnswerYes(ui);
                 ui.Until(() => Ui.FindBox()?.Text == "Update failed", "update failure shown");
                 ui.Do(() => Ui.FindBox().Close());
             }
